@@ -893,10 +893,10 @@ internal partial class Module1
 
 	internal static unsafe void Destroy(CallbackHolder* holder)
 	{
-		Module1.a((CallbackHolderBase*)holder);
+		GcHandleRef.ReleaseGcHandleRef((GcHandleRef*)holder);
 	}
 
-	internal static unsafe GcrootBaseDownloadList* Construct(GcrootBaseDownloadList* root, CloudStoragePicker.DownloadList value)
+	internal static unsafe DownloadListHandle* Construct(DownloadListHandle* root, CloudStoragePicker.DownloadList value)
 	{
 		IntPtr intPtr = (IntPtr)GCHandle.Alloc(value);
 		*(long*)root = (long)intPtr.ToPointer();

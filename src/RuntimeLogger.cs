@@ -1,6 +1,6 @@
 /*
  * Keeps a native callback pointer for the picker callback interfaces and declares the fixed-size
- * value types that carry native data by pointer. CallbackHolder holds the current CallbackHandle
+ * value types that carry native data by pointer. CallbackHolder holds the current NativeCallbackStructure
  * pointer plus one saved copy: ClearCallback followed by RestoreCallback suspends the callback and
  * then puts it back, while SetCallbackHandle installs a pointer directly. GcHandleRef is an
  * eight-byte slot holding a GCHandle value. Its copy operation allocates a second handle to the
@@ -22,12 +22,12 @@ internal partial class CallbackHolder : IPickerCallback, IPickerRangeDownloadCal
     /// Zero means no callback is installed. SetCallbackHandle, ClearCallbackHandle, ClearCallback
     /// and RestoreCallback all write this field.
     /// </summary>
-    private unsafe CallbackHandle* callback;
+    private unsafe NativeCallbackStructure* callback;
     /// <summary>
     /// Written only by the constructor and by ClearCallback; RestoreCallback copies it back into
     /// callback.
     /// </summary>
-    private unsafe CallbackHandle* savedCallback;
+    private unsafe NativeCallbackStructure* savedCallback;
     private bool firstFlag;
     private bool secondFlag;
     private bool thirdFlag;
@@ -36,13 +36,13 @@ internal partial class CallbackHolder : IPickerCallback, IPickerRangeDownloadCal
     {
       // Both pointers start at zero, so calling RestoreCallback before any ClearCallback leaves
       // callback at zero.
-      callback = (CallbackHandle*) 0;
-      savedCallback = (CallbackHandle*) 0;
+      callback = (NativeCallbackStructure*) 0;
+      savedCallback = (NativeCallbackStructure*) 0;
       firstFlag = false;
       secondFlag = false;
     }
 
-    public unsafe void SetCallbackHandle(CallbackHandle* f)
+    public unsafe void SetCallbackHandle(NativeCallbackStructure* f)
     {
       // The pointer is stored before it is passed to a, so callback already holds f while a runs.
       callback = f;
@@ -53,14 +53,14 @@ internal partial class CallbackHolder : IPickerCallback, IPickerRangeDownloadCal
     /// Drops the current pointer but leaves savedCallback alone, so a later RestoreCallback can
     /// still bring back the pointer saved by the last ClearCallback.
     /// </summary>
-    public unsafe void ClearCallbackHandle() => callback = (CallbackHandle*) 0;
+    public unsafe void ClearCallbackHandle() => callback = (NativeCallbackStructure*) 0;
 
     public virtual unsafe void ClearCallback()
     {
       // The save happens every time. If ClearCallback runs twice in a row, the second call saves
       // the zero left by the first, and a following RestoreCallback then restores zero.
       savedCallback = callback;
-      callback = (CallbackHandle*) 0;
+      callback = (NativeCallbackStructure*) 0;
     }
 
     /// <summary>
@@ -132,7 +132,7 @@ internal struct NativeBlock02
 [DebugInfoInPDB]
 [MiscellaneousBits(65)]
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct NativeBlock03
+internal struct LanguageSupport
 {
     private long data;
 }
@@ -141,7 +141,7 @@ internal struct NativeBlock03
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [DebugInfoInPDB]
 [MiscellaneousBits(65)]
-internal struct NativeBlock04
+internal struct GcrootString
 {
     private long data;
 }
@@ -150,7 +150,7 @@ internal struct NativeBlock04
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [MiscellaneousBits(65)]
 [DebugInfoInPDB]
-internal struct NativeBlock05
+internal struct GcrootPickerHost
 {
     private long data;
 }
@@ -159,7 +159,7 @@ internal struct NativeBlock05
 [MiscellaneousBits(65)]
 [DebugInfoInPDB]
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct NativeBlock06
+internal struct GcrootPicker
 {
     private long data;
 }
@@ -168,7 +168,7 @@ internal struct NativeBlock06
 [NativeCppClass]
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [DebugInfoInPDB]
-internal struct NativeBlock07
+internal struct GcrootPickerCreator
 {
     private long data;
 }
@@ -216,7 +216,7 @@ internal struct NativeBlock10
 [NativeCppClass]
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [DebugInfoInPDB]
-internal struct NativeBlock11
+internal struct NativePicker
 {
     private long data;
 }
@@ -225,7 +225,7 @@ internal struct NativeBlock11
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [DebugInfoInPDB]
 [MiscellaneousBits(65)]
-internal struct NativeBlock12
+internal struct NativeCallbackStructure
 {
     private long data;
 }
@@ -234,7 +234,7 @@ internal struct NativeBlock12
 [DebugInfoInPDB]
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-internal struct NativeBlock13
+internal struct GcrootCultureInfo
 {
     private long data;
 }
@@ -243,7 +243,7 @@ internal struct NativeBlock13
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [MiscellaneousBits(65)]
 [DebugInfoInPDB]
-internal struct NativeBlock14
+internal struct GcrootSynchronizationContext
 {
     private long data;
 }
@@ -252,7 +252,7 @@ internal struct NativeBlock14
 [MiscellaneousBits(65)]
 [DebugInfoInPDB]
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct NativeBlock15
+internal struct GcrootDownloadList
 {
     private long data;
 }
@@ -261,7 +261,7 @@ internal struct NativeBlock15
 [NativeCppClass]
 [DebugInfoInPDB]
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct NativeBlock16
+internal struct GcrootUploadList
 {
     private long data;
 }
@@ -270,7 +270,7 @@ internal struct NativeBlock16
 [MiscellaneousBits(65)]
 [NativeCppClass]
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct NativeBlock17
+internal struct GcrootSharedList
 {
     private long data;
 }
@@ -279,7 +279,7 @@ internal struct NativeBlock17
 [MiscellaneousBits(65)]
 [NativeCppClass]
 [DebugInfoInPDB]
-internal struct NativeBlock18
+internal struct GcrootRenameList
 {
     private long data;
 }
@@ -288,7 +288,7 @@ internal struct NativeBlock18
 [MiscellaneousBits(65)]
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-internal struct NativeBlock19
+internal struct GcrootMoveCopyList
 {
     private long data;
 }
@@ -297,7 +297,7 @@ internal struct NativeBlock19
 [DebugInfoInPDB]
 [NativeCppClass]
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct NativeBlock20
+internal struct DownloadListHandle
 {
     private long data;
 }
@@ -306,7 +306,7 @@ internal struct NativeBlock20
 [DebugInfoInPDB]
 [MiscellaneousBits(65)]
 [NativeCppClass]
-internal struct NativeBlock21
+internal struct UploadListHandle
 {
     private long data;
 }
@@ -315,7 +315,7 @@ internal struct NativeBlock21
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [DebugInfoInPDB]
 [MiscellaneousBits(65)]
-internal struct NativeBlock22
+internal struct SharedListHandle
 {
     private long data;
 }
@@ -334,7 +334,7 @@ internal struct NativeBlock23
 [MiscellaneousBits(65)]
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [DebugInfoInPDB]
-internal struct NativeBlock24
+internal struct RenameListHandle
 {
     private long data;
 }
@@ -343,7 +343,7 @@ internal struct NativeBlock24
 [NativeCppClass]
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [DebugInfoInPDB]
-internal struct NativeBlock25
+internal struct MoveCopyListHandle
 {
     private long data;
 }
@@ -376,7 +376,7 @@ internal struct NativeBlock27
 [NativeCppClass]
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [DebugInfoInPDB]
-internal struct NativeBlock28
+internal struct ModuleAnchor
 {
     private long data;
 }

@@ -1,0 +1,258 @@
+/*
+ * The rest of Module1: its static state, the start that runs on first use, the module's start-up and
+ * shut-down steps, the global lock's handle, and the conversion of a picked entry into its native record.
+ */
+using System;
+using System.Runtime.InteropServices;
+using CloudStorageService;
+
+internal enum NativeStartupState
+{
+	Uninitialized,
+	Initializing,
+	Initialized
+}
+
+internal enum LanguageSupportState
+{
+	Uninitialized,
+	Initializing,
+	Initialized
+}
+
+/// <summary>
+/// The layout of the 10064-byte native record (NativeBlock31) that ForwardPickerEntry fills: five
+/// NUL-terminated UTF-16 fields of FieldLength characters each, then the flag.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Size = 10064)]
+internal unsafe struct PickerEntryRecord
+{
+	internal const int FieldLength = 1006;
+
+	internal fixed char CreatorId[FieldLength];
+	internal fixed char AuthId[FieldLength];
+	internal fixed char NickName[FieldLength];
+	internal fixed char EntryId[FieldLength];
+	internal fixed char EntryName[FieldLength];
+	internal byte Flag;
+}
+
+internal partial class Module1
+{
+	// Not in DllMain, not in vcclrit.
+	internal static uint vb = uint.MaxValue;
+	internal static uint u5 = uint.MaxValue;
+	internal static int wg;
+	internal static int we;
+	internal static int wm;
+	internal static bool wi;
+	internal static bool wl;
+	internal static bool wk;
+	internal static bool wu;
+	internal static bool vv;
+	internal static NativeStartupState u8;
+	internal static LanguageSupportState vt;
+	internal static LanguageSupportState wb;
+	internal static LanguageSupportState wj;
+	internal static LanguageSupportState vy;
+	internal static long bn;
+	internal static int bm;
+	// Exit lists (process: bk..bl, appdomain: bh..bj), kept encoded by f. Their entries are
+	// delegate*<void>; the storage is void* since Mono can't load a pointer-to-function-pointer type.
+	internal static unsafe void* bk;
+	internal static unsafe void* bl;
+	internal static unsafe void* bh;
+	internal static unsafe void* bj;
+	internal static ulong bi;
+	internal static ulong bg;
+	private static ulong bc = (ulong)new Random().Next(1, int.MaxValue) << 3;
+
+	static unsafe Module1()
+	{
+		LanguageSupport languageSupport;
+		Module1.Construct(&languageSupport);
+		try
+		{
+			Module1.Initialize(&languageSupport);
+		}
+		finally
+		{
+			Module1.Destroy(&languageSupport);
+		}
+	}
+
+	internal static unsafe void d(LanguageSupport* languageSupport)
+	{
+		vt = LanguageSupportState.Initialized;
+		if (Module1.ao() && !wi)
+		{
+			Module1.InitializeDefaultAppDomain(languageSupport);
+			wi = true;
+		}
+		wj = LanguageSupportState.Initialized;
+		if (Module1.an() && u8 == NativeStartupState.Uninitialized)
+		{
+			u8 = NativeStartupState.Initializing;
+			u8 = NativeStartupState.Initialized;
+			vv = true;
+			wu = true;
+			wl = true;
+			wb = LanguageSupportState.Initialized;
+		}
+		Module1.InitializeAppDomainExitList();
+		vy = LanguageSupportState.Initialized;
+		Module1.InitializeUninitializer(languageSupport);
+		wg = 1;
+	}
+
+	internal static void ak()
+	{
+		Module1.InitializeExitList();
+	}
+
+	[return:MarshalAs(UnmanagedType.U1)]
+	internal static bool ao()
+	{
+		return AppDomain.CurrentDomain.IsDefaultAppDomain();
+	}
+
+	[return:MarshalAs(UnmanagedType.U1)]
+	internal static bool an()
+	{
+		return Module1.IsSafeForManagedCode();
+	}
+
+	internal static void a(EventHandler handler)
+	{
+		AppDomain.CurrentDomain.DomainUnload += handler;
+		AppDomain.CurrentDomain.ProcessExit += handler;
+		wk = true;
+	}
+
+	internal static unsafe void l()
+	{
+		if (Module1.RunExitList(ref bh, ref bj))
+		{
+			bg = 0uL;
+			Module1.RemoveLockRef();
+			Module1.ResetPerAppDomainState();
+		}
+	}
+
+	internal static unsafe void o()
+	{
+		if (Module1.RunExitList(ref bk, ref bl))
+		{
+			bi = 0uL;
+			Module1.RemoveLockRef();
+			Module1.ResetPerProcessState();
+		}
+	}
+
+	// Calls the entries of one exit list, last first, and frees its table; false when there is none.
+	private static unsafe bool RunExitList(ref void* first, ref void* last)
+	{
+		if (first == null)
+		{
+			return false;
+		}
+		void** table = (void**)Module1.f(first);
+		for (void** entry = (void**)Module1.f(last); entry > table;)
+		{
+			((delegate*<void>)(*--entry))();
+		}
+		Marshal.FreeHGlobal(new IntPtr(table));
+		first = null;
+		last = null;
+		return true;
+	}
+
+	internal static void g()
+	{
+		Module1.ResetNativeFlag();
+		Module1.ResetNativeState();
+	}
+
+	internal static unsafe void ab()
+	{
+		Module1.UninitializeDefaultDomain(null);
+	}
+
+	internal static unsafe void* f(void* pointer)
+	{
+		return (void*)((ulong)pointer ^ bc);
+	}
+
+	internal static void a(string message, Exception innerException)
+	{
+		throw new InvalidOperationException(message, innerException);
+	}
+
+	internal static void a(Exception innerException, Exception cleanupException)
+	{
+		string message = "The C++ module failed to load and then failed to clean up.\n";
+		if (cleanupException != null)
+		{
+			message += "Cleanup: " + cleanupException.Message;
+		}
+		throw new InvalidOperationException(message, innerException);
+	}
+
+	internal static void a(object lockObject)
+	{
+		bn = GCHandle.ToIntPtr(GCHandle.Alloc(lockObject)).ToInt64();
+	}
+
+	internal static object z()
+	{
+		return bn == 0 ? null : GCHandle.FromIntPtr(new IntPtr(bn)).Target;
+	}
+
+	internal static void y()
+	{
+		GCHandle.FromIntPtr(new IntPtr(bn)).Free();
+		bn = 0L;
+	}
+
+	internal static unsafe void a(NativePicker* bridge, Exception exception)
+	{
+		Module1.Assign((GcrootString*)bridge, exception.Message);
+	}
+
+	internal static unsafe int a(NativeCallbackStructure* callback)
+	{
+		return *(long*)callback != 0 ? 1 : 0;
+	}
+
+	internal static unsafe void a(string creatorId, string authId, string nickName, ICloudEntry entry, [MarshalAs(UnmanagedType.U1)] bool flag, NativeBlock31* nativeBlock)
+	{
+		PickerEntryRecord* record = (PickerEntryRecord*)nativeBlock;
+		Module1.a(record->CreatorId, creatorId);
+		Module1.a(record->AuthId, authId);
+		Module1.a(record->NickName, nickName);
+		Module1.a(record->EntryId, entry.Id);
+		Module1.a(record->EntryName, entry.Name);
+		record->Flag = (byte)(flag ? 1 : 0);
+	}
+
+	// Writes value NUL-terminated into a field of the record, cut to fit; null is empty.
+	private static unsafe void a(char* field, string value)
+	{
+		int length = Math.Min(value?.Length ?? 0, PickerEntryRecord.FieldLength - 1);
+		for (int i = 0; i < length; i++)
+		{
+			field[i] = value[i];
+		}
+		field[length] = '\0';
+	}
+}
+
+internal partial class CallbackHolder
+{
+	// Readies the holder for a new handle: the flags go back to the constructor's values.
+	private unsafe void a(NativeCallbackStructure* handle)
+	{
+		firstFlag = false;
+		secondFlag = false;
+	}
+}
