@@ -65,7 +65,7 @@ internal partial class Module1
 	internal static unsafe void* bj;
 	internal static ulong bi;
 	internal static ulong bg;
-	private static ulong bc = (ulong)new Random().Next(1, int.MaxValue) << 3;
+	private static readonly ulong bc = (ulong)new Random().Next(1, int.MaxValue) << 3;
 
 	static unsafe Module1()
 	{

@@ -80,9 +80,12 @@ public unsafe class ModuleTests
         Assert.Equal(LanguageSupportState.Uninitialized, Module1.wj);
         Assert.True(Module1.NeedsInitialization());
 
-        // The module starts again, as on a new load.
+        // The module starts again, as the native loader starts it.
         Module1.ResetUnloadedFlag();
-        typeof(Module1).TypeInitializer.Invoke(null, null);
+        LanguageSupport languageSupport;
+        Module1.Construct(&languageSupport);
+        Module1.Initialize(&languageSupport);
+        Module1.Destroy(&languageSupport);
         Assert.False(Module1.NeedsInitialization());
         Assert.True(Module1.bk != null && Module1.bh != null);
     }
