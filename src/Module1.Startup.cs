@@ -40,32 +40,32 @@ internal unsafe struct PickerEntryRecord
 internal partial class Module1
 {
 	// Not in DllMain, not in vcclrit.
-	internal static uint vb = uint.MaxValue;
-	internal static uint u5 = uint.MaxValue;
-	internal static int wg;
-	internal static int we;
-	internal static int wm;
-	internal static bool wi;
-	internal static bool wl;
-	internal static bool wk;
-	internal static bool wu;
-	internal static bool vv;
-	internal static NativeStartupState u8;
-	internal static LanguageSupportState vt;
-	internal static LanguageSupportState wb;
-	internal static LanguageSupportState wj;
-	internal static LanguageSupportState vy;
-	internal static long bn;
-	internal static int bm;
-	// Exit lists (process: bk..bl, appdomain: bh..bj), kept encoded by f. Their entries are
+	internal static uint nativeDllMainReason = uint.MaxValue;
+	internal static uint nativeVcclritReason = uint.MaxValue;
+	internal static int initialized;
+	internal static int unloaded;
+	internal static int appDomainCount;
+	internal static bool defaultDomainInitialized;
+	internal static bool nativeInitialized;
+	internal static bool uninitializerRegistered;
+	internal static bool nativeStartedHere;
+	internal static bool nativeReady;
+	internal static NativeStartupState nativeStartupState;
+	internal static LanguageSupportState vtablesState;
+	internal static LanguageSupportState nativeState;
+	internal static LanguageSupportState perProcessState;
+	internal static LanguageSupportState perAppDomainState;
+	internal static long lockHandle;
+	internal static int lockRefCount;
+	// The process and appdomain exit lists, from start to end, kept encoded by f. Their entries are
 	// delegate*<void>; the storage is void* since Mono can't load a pointer-to-function-pointer type.
-	internal static unsafe void* bk;
-	internal static unsafe void* bl;
-	internal static unsafe void* bh;
-	internal static unsafe void* bj;
-	internal static ulong bi;
-	internal static ulong bg;
-	private static readonly ulong bc = (ulong)new Random().Next(1, int.MaxValue) << 3;
+	internal static unsafe void* exitListStart;
+	internal static unsafe void* exitListEnd;
+	internal static unsafe void* appDomainExitListStart;
+	internal static unsafe void* appDomainExitListEnd;
+	internal static ulong exitListCapacity;
+	internal static ulong appDomainExitListCapacity;
+	private static readonly ulong exitListKey = (ulong)new Random().Next(1, int.MaxValue) << 3;
 
 	static unsafe Module1()
 	{
@@ -83,26 +83,26 @@ internal partial class Module1
 
 	internal static unsafe void d(LanguageSupport* languageSupport)
 	{
-		vt = LanguageSupportState.Initialized;
-		if (Module1.ao() && !wi)
+		vtablesState = LanguageSupportState.Initialized;
+		if (Module1.ao() && !defaultDomainInitialized)
 		{
 			Module1.InitializeDefaultAppDomain(languageSupport);
-			wi = true;
+			defaultDomainInitialized = true;
 		}
-		wj = LanguageSupportState.Initialized;
-		if (Module1.an() && u8 == NativeStartupState.Uninitialized)
+		perProcessState = LanguageSupportState.Initialized;
+		if (Module1.an() && nativeStartupState == NativeStartupState.Uninitialized)
 		{
-			u8 = NativeStartupState.Initializing;
-			u8 = NativeStartupState.Initialized;
-			vv = true;
-			wu = true;
-			wl = true;
-			wb = LanguageSupportState.Initialized;
+			nativeStartupState = NativeStartupState.Initializing;
+			nativeStartupState = NativeStartupState.Initialized;
+			nativeReady = true;
+			nativeStartedHere = true;
+			nativeInitialized = true;
+			nativeState = LanguageSupportState.Initialized;
 		}
 		Module1.InitializeAppDomainExitList();
-		vy = LanguageSupportState.Initialized;
+		perAppDomainState = LanguageSupportState.Initialized;
 		Module1.InitializeUninitializer(languageSupport);
-		wg = 1;
+		initialized = 1;
 	}
 
 	internal static void ak()
@@ -126,14 +126,14 @@ internal partial class Module1
 	{
 		AppDomain.CurrentDomain.DomainUnload += handler;
 		AppDomain.CurrentDomain.ProcessExit += handler;
-		wk = true;
+		uninitializerRegistered = true;
 	}
 
 	internal static unsafe void l()
 	{
-		if (Module1.RunExitList(ref bh, ref bj))
+		if (Module1.RunExitList(ref appDomainExitListStart, ref appDomainExitListEnd))
 		{
-			bg = 0uL;
+			appDomainExitListCapacity = 0uL;
 			Module1.RemoveLockRef();
 			Module1.ResetPerAppDomainState();
 		}
@@ -141,9 +141,9 @@ internal partial class Module1
 
 	internal static unsafe void o()
 	{
-		if (Module1.RunExitList(ref bk, ref bl))
+		if (Module1.RunExitList(ref exitListStart, ref exitListEnd))
 		{
-			bi = 0uL;
+			exitListCapacity = 0uL;
 			Module1.RemoveLockRef();
 			Module1.ResetPerProcessState();
 		}
@@ -180,7 +180,7 @@ internal partial class Module1
 
 	internal static unsafe void* f(void* pointer)
 	{
-		return (void*)((ulong)pointer ^ bc);
+		return (void*)((ulong)pointer ^ exitListKey);
 	}
 
 	internal static void a(string message, Exception innerException)
@@ -200,18 +200,18 @@ internal partial class Module1
 
 	internal static void a(object lockObject)
 	{
-		bn = GCHandle.ToIntPtr(GCHandle.Alloc(lockObject)).ToInt64();
+		lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(lockObject)).ToInt64();
 	}
 
 	internal static object z()
 	{
-		return bn == 0 ? null : GCHandle.FromIntPtr(new IntPtr(bn)).Target;
+		return lockHandle == 0 ? null : GCHandle.FromIntPtr(new IntPtr(lockHandle)).Target;
 	}
 
 	internal static void y()
 	{
-		GCHandle.FromIntPtr(new IntPtr(bn)).Free();
-		bn = 0L;
+		GCHandle.FromIntPtr(new IntPtr(lockHandle)).Free();
+		lockHandle = 0L;
 	}
 
 	internal static unsafe void a(NativePicker* bridge, Exception exception)

@@ -14,31 +14,31 @@ internal partial class Module1
 	[return:MarshalAs(UnmanagedType.U1)]
 	internal static bool IsInDllMain()
 	{
-		return vb != uint.MaxValue;
+		return nativeDllMainReason != uint.MaxValue;
 	}
 
 	[return:MarshalAs(UnmanagedType.U1)]
 	internal static bool IsInProcessAttach()
 	{
-		return vb == 1u;
+		return nativeDllMainReason == 1u;
 	}
 
 	[return:MarshalAs(UnmanagedType.U1)]
 	internal static bool IsInProcessDetach()
 	{
-		return vb == 0u;
+		return nativeDllMainReason == 0u;
 	}
 
 	[return:MarshalAs(UnmanagedType.U1)]
 	internal static bool IsInVcclrit()
 	{
-		return u5 != uint.MaxValue;
+		return nativeVcclritReason != uint.MaxValue;
 	}
 
 	[return:MarshalAs(UnmanagedType.U1)]
 	internal static bool IsSafeForManagedCode()
 	{
-		return vb == uint.MaxValue || u5 != uint.MaxValue || (vb != 1u && vb != 0u);
+		return nativeDllMainReason == uint.MaxValue || nativeVcclritReason != uint.MaxValue || (nativeDllMainReason != 1u && nativeDllMainReason != 0u);
 	}
 
 	internal static unsafe int DoNothing(void* cookie)
@@ -50,48 +50,48 @@ internal partial class Module1
 	[return:MarshalAs(UnmanagedType.U1)]
 	internal static bool NeedsInitialization()
 	{
-		return (ao() && !wi) || (an() && !wl && u8 == NativeStartupState.Uninitialized);
+		return (ao() && !defaultDomainInitialized) || (an() && !nativeInitialized && nativeStartupState == NativeStartupState.Uninitialized);
 	}
 
 	[return:MarshalAs(UnmanagedType.U1)]
 	internal static bool NeedsUninitialization()
 	{
-		return wk;
+		return uninitializerRegistered;
 	}
 
 	internal static void ResetInitializedFlag()
 	{
-		wg = 0;
+		initialized = 0;
 	}
 
 	internal static void ResetUnloadedFlag()
 	{
-		we = 0;
+		unloaded = 0;
 	}
 
 	internal static void ResetNativeFlag()
 	{
-		vv = false;
+		nativeReady = false;
 	}
 
 	internal static void ResetVtablesState()
 	{
-		vt = LanguageSupportState.Uninitialized;
+		vtablesState = LanguageSupportState.Uninitialized;
 	}
 
 	internal static void ResetNativeState()
 	{
-		wb = LanguageSupportState.Uninitialized;
+		nativeState = LanguageSupportState.Uninitialized;
 	}
 
 	internal static void ResetPerProcessState()
 	{
-		wj = LanguageSupportState.Uninitialized;
+		perProcessState = LanguageSupportState.Uninitialized;
 	}
 
 	internal static void ResetPerAppDomainState()
 	{
-		vy = LanguageSupportState.Uninitialized;
+		perAppDomainState = LanguageSupportState.Uninitialized;
 	}
 
 	internal static unsafe void InitializeDefaultAppDomain(LanguageSupport* languageSupport)
@@ -115,14 +115,14 @@ internal partial class Module1
 	internal static unsafe int UninitializeDefaultDomain(void* cookie)
 	{
 		Module1.o();
-		wi = false;
-		if (wu)
+		defaultDomainInitialized = false;
+		if (nativeStartedHere)
 		{
 			Module1.g();
-			u8 = NativeStartupState.Uninitialized;
-			wu = false;
+			nativeStartupState = NativeStartupState.Uninitialized;
+			nativeStartedHere = false;
 		}
-		wl = false;
+		nativeInitialized = false;
 		return 0;
 	}
 
@@ -130,9 +130,9 @@ internal partial class Module1
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	internal static void DomainUnload(object source, EventArgs arguments)
 	{
-		if (wg != 0 && Interlocked.Exchange(ref we, 1) == 0)
+		if (initialized != 0 && Interlocked.Exchange(ref unloaded, 1) == 0)
 		{
-			bool flag = Interlocked.Decrement(ref wm) == 0;
+			bool flag = Interlocked.Decrement(ref appDomainCount) == 0;
 			Module1.l();
 			if (flag)
 			{
@@ -147,7 +147,7 @@ internal partial class Module1
 	{
 		try
 		{
-			bool flag = Interlocked.Decrement(ref wm) == 0;
+			bool flag = Interlocked.Decrement(ref appDomainCount) == 0;
 			Module1.UninitializeAppDomain();
 			if (flag)
 			{
@@ -179,7 +179,7 @@ internal partial class Module1
 			}
 			finally
 			{
-				Interlocked.Increment(ref wm);
+				Interlocked.Increment(ref appDomainCount);
 				flag = true;
 			}
 			Module1.d(languageSupport);
@@ -249,9 +249,9 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static unsafe ValueType GetLockHandle()
 	{
-		if (bn != null)
+		if (lockHandle != null)
 		{
-			IntPtr intPtr = new IntPtr(bn);
+			IntPtr intPtr = new IntPtr(lockHandle);
 			return GCHandle.FromIntPtr(intPtr);
 		}
 		return null;
@@ -260,7 +260,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static unsafe void ConstructLock(object lockObject)
 	{
-		bn = 0L;
+		lockHandle = 0L;
 		Module1.a(lockObject);
 	}
 
@@ -277,18 +277,18 @@ internal partial class Module1
 		if (!Module1.IsLockInitialized())
 		{
 			object lockObject = new object();
-			bn = 0L;
+			lockHandle = 0L;
 			Module1.a(lockObject);
-			bm = 0;
+			lockRefCount = 0;
 		}
-		bm = bm + 1;
+		lockRefCount = lockRefCount + 1;
 	}
 
 	[DebuggerStepThrough]
 	internal static void RemoveLockRef()
 	{
-		bm = bm + -1;
-		if (bm == 0)
+		lockRefCount = lockRefCount + -1;
+		if (lockRefCount == 0)
 		{
 			Module1.y();
 		}
@@ -343,8 +343,8 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static void DeallocateGlobalLock()
 	{
-		bm = bm + -1;
-		if (bm == 0)
+		lockRefCount = lockRefCount + -1;
+		if (lockRefCount == 0)
 		{
 			Module1.y();
 		}
@@ -358,9 +358,9 @@ internal partial class Module1
 		if (Module1.AllocateGlobalLock() == flag)
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(256);
-			bk = (delegate*<void>*)Module1.f(intPtr.ToPointer());
-			bl = bk;
-			bi = 32uL;
+			exitListStart = (delegate*<void>*)Module1.f(intPtr.ToPointer());
+			exitListEnd = exitListStart;
+			exitListCapacity = 32uL;
 			result = 1;
 		}
 		return result;
@@ -373,9 +373,9 @@ internal partial class Module1
 		if (Module1.AllocateGlobalLock() == flag)
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(256);
-			bh = (delegate*<void>*)Module1.f(intPtr.ToPointer());
-			bj = bh;
-			bg = 32uL;
+			appDomainExitListStart = (delegate*<void>*)Module1.f(intPtr.ToPointer());
+			appDomainExitListEnd = appDomainExitListStart;
+			appDomainExitListCapacity = 32uL;
 		}
 		return 1;
 	}

@@ -27,13 +27,13 @@ public unsafe class ModuleTests
     {
         Assert.False(Module1.NeedsInitialization());
         Assert.True(Module1.NeedsUninitialization());
-        Assert.Equal(LanguageSupportState.Initialized, Module1.vt);
-        Assert.Equal(LanguageSupportState.Initialized, Module1.wj);
-        Assert.Equal(LanguageSupportState.Initialized, Module1.wb);
-        Assert.Equal(LanguageSupportState.Initialized, Module1.vy);
-        Assert.Equal(NativeStartupState.Initialized, Module1.u8);
-        Assert.True(Module1.wi && Module1.wl && Module1.vv);
-        Assert.True(Module1.bk != null && Module1.bh != null);
+        Assert.Equal(LanguageSupportState.Initialized, Module1.vtablesState);
+        Assert.Equal(LanguageSupportState.Initialized, Module1.perProcessState);
+        Assert.Equal(LanguageSupportState.Initialized, Module1.nativeState);
+        Assert.Equal(LanguageSupportState.Initialized, Module1.perAppDomainState);
+        Assert.Equal(NativeStartupState.Initialized, Module1.nativeStartupState);
+        Assert.True(Module1.defaultDomainInitialized && Module1.nativeInitialized && Module1.nativeReady);
+        Assert.True(Module1.exitListStart != null && Module1.appDomainExitListStart != null);
     }
 
     [Fact]
@@ -43,21 +43,21 @@ public unsafe class ModuleTests
         Assert.True(Module1.IsSafeForManagedCode());
         try
         {
-            Module1.vb = 1;
+            Module1.nativeDllMainReason = 1;
             Assert.True(Module1.IsInProcessAttach());
             Assert.False(Module1.IsSafeForManagedCode());
-            Module1.u5 = 0;
+            Module1.nativeVcclritReason = 0;
             Assert.True(Module1.IsInVcclrit());
             Assert.True(Module1.IsSafeForManagedCode());
-            Module1.vb = 0;
-            Module1.u5 = uint.MaxValue;
+            Module1.nativeDllMainReason = 0;
+            Module1.nativeVcclritReason = uint.MaxValue;
             Assert.True(Module1.IsInProcessDetach());
             Assert.False(Module1.IsSafeForManagedCode());
         }
         finally
         {
-            Module1.vb = uint.MaxValue;
-            Module1.u5 = uint.MaxValue;
+            Module1.nativeDllMainReason = uint.MaxValue;
+            Module1.nativeVcclritReason = uint.MaxValue;
         }
     }
 
@@ -65,19 +65,19 @@ public unsafe class ModuleTests
     public void DomainUnloadRunsExitEntriesLastFirstOnce()
     {
         Ran.Clear();
-        AddExitEntry(ref Module1.bj, &First);
-        AddExitEntry(ref Module1.bj, &Second);
-        AddExitEntry(ref Module1.bl, &Process);
+        AddExitEntry(ref Module1.appDomainExitListEnd, &First);
+        AddExitEntry(ref Module1.appDomainExitListEnd, &Second);
+        AddExitEntry(ref Module1.exitListEnd, &Process);
 
         Module1.DomainUnload(null, EventArgs.Empty);
         Module1.DomainUnload(null, EventArgs.Empty);
 
         Assert.Equal(new[] { "second", "first", "process" }, Ran);
-        Assert.True(Module1.bh == null && Module1.bk == null);
-        Assert.False(Module1.wi || Module1.wl || Module1.vv);
-        Assert.Equal(NativeStartupState.Uninitialized, Module1.u8);
-        Assert.Equal(LanguageSupportState.Uninitialized, Module1.vy);
-        Assert.Equal(LanguageSupportState.Uninitialized, Module1.wj);
+        Assert.True(Module1.appDomainExitListStart == null && Module1.exitListStart == null);
+        Assert.False(Module1.defaultDomainInitialized || Module1.nativeInitialized || Module1.nativeReady);
+        Assert.Equal(NativeStartupState.Uninitialized, Module1.nativeStartupState);
+        Assert.Equal(LanguageSupportState.Uninitialized, Module1.perAppDomainState);
+        Assert.Equal(LanguageSupportState.Uninitialized, Module1.perProcessState);
         Assert.True(Module1.NeedsInitialization());
 
         // The module starts again, as the native loader starts it.
@@ -87,7 +87,7 @@ public unsafe class ModuleTests
         Module1.Initialize(&languageSupport);
         Module1.Destroy(&languageSupport);
         Assert.False(Module1.NeedsInitialization());
-        Assert.True(Module1.bk != null && Module1.bh != null);
+        Assert.True(Module1.exitListStart != null && Module1.appDomainExitListStart != null);
     }
 
     [Fact]
@@ -98,7 +98,7 @@ public unsafe class ModuleTests
         Assert.Equal("The C++ module failed to load.\n", failure.Message);
         Assert.Same(cause, failure.InnerException);
 
-        AddExitEntry(ref Module1.bj, &Fails);
+        AddExitEntry(ref Module1.appDomainExitListEnd, &Fails);
         try
         {
             var nested = Assert.Throws<InvalidOperationException>(() => Module1.Cleanup(null, cause));
@@ -107,15 +107,15 @@ public unsafe class ModuleTests
         }
         finally
         {
-            Module1.bj = Module1.bh;
-            Interlocked.Increment(ref Module1.wm);
+            Module1.appDomainExitListEnd = Module1.appDomainExitListStart;
+            Interlocked.Increment(ref Module1.appDomainCount);
         }
     }
 
     [Fact]
     public void GlobalLockIsFreedByTheLastReference()
     {
-        int references = Module1.bm;
+        int references = Module1.lockRefCount;
         Assert.True(Module1.AllocateGlobalLock());
         Module1.EnterLock();
         Assert.True(Monitor.IsEntered(Module1.z()));
@@ -131,17 +131,17 @@ public unsafe class ModuleTests
         Assert.False(Module1.TryExitGlobalLock());
 
         Module1.AllocateGlobalLock();
-        Module1.bm = references;
+        Module1.lockRefCount = references;
     }
 
     [Fact]
     public void ExitListsHaveThirtyTwoSlotsKeptEncoded()
     {
-        Assert.Equal(32uL, Module1.bi);
-        Assert.Equal(32uL, Module1.bg);
-        Assert.True(Module1.bh == Module1.bj);
-        Assert.True(Module1.f(Module1.bh) != Module1.bh);
-        Assert.True(Module1.f(Module1.f(Module1.bh)) == Module1.bh);
+        Assert.Equal(32uL, Module1.exitListCapacity);
+        Assert.Equal(32uL, Module1.appDomainExitListCapacity);
+        Assert.True(Module1.appDomainExitListStart == Module1.appDomainExitListEnd);
+        Assert.True(Module1.f(Module1.appDomainExitListStart) != Module1.appDomainExitListStart);
+        Assert.True(Module1.f(Module1.f(Module1.appDomainExitListStart)) == Module1.appDomainExitListStart);
     }
 
     [Fact]
