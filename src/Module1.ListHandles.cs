@@ -242,7 +242,7 @@ internal partial class Module1
     internal static unsafe void ForwardPickerEntry(Picker picker, CloudStorageService.ICloudEntry entry, [MarshalAs(UnmanagedType.U1)] bool flag, NativeBlock31* nativeBlock)
     {
         // Only the picker's creator id, auth id and auth nickname are read from picker, so the
-        // picker object itself is not handed to a.
-        a(picker.PickerCreatorId, picker.PickerAuthId, picker.AuthNickName, entry, flag, nativeBlock);
+        // picker object itself is not handed to WritePickerEntry.
+        WritePickerEntry(picker.PickerCreatorId, picker.PickerAuthId, picker.AuthNickName, entry, flag, nativeBlock);
     }
 }

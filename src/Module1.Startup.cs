@@ -57,8 +57,9 @@ internal partial class Module1
 	internal static LanguageSupportState perAppDomainState;
 	internal static long lockHandle;
 	internal static int lockRefCount;
-	// The process and appdomain exit lists, from start to end, kept encoded by f. Their entries are
-	// delegate*<void>; the storage is void* since Mono can't load a pointer-to-function-pointer type.
+	// The process and appdomain exit lists, from start to end, kept encoded by XorWithExitListKey.
+	// Their entries are delegate*<void>; the storage is void* since Mono can't load a
+	// pointer-to-function-pointer type.
 	internal static unsafe void* exitListStart;
 	internal static unsafe void* exitListEnd;
 	internal static unsafe void* appDomainExitListStart;
@@ -81,16 +82,16 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void d(LanguageSupport* languageSupport)
+	internal static unsafe void InitializeModule(LanguageSupport* languageSupport)
 	{
 		vtablesState = LanguageSupportState.Initialized;
-		if (Module1.ao() && !defaultDomainInitialized)
+		if (Module1.IsDefaultAppDomain() && !defaultDomainInitialized)
 		{
 			Module1.InitializeDefaultAppDomain(languageSupport);
 			defaultDomainInitialized = true;
 		}
 		perProcessState = LanguageSupportState.Initialized;
-		if (Module1.an() && nativeStartupState == NativeStartupState.Uninitialized)
+		if (Module1.IsNativeStartupAllowed() && nativeStartupState == NativeStartupState.Uninitialized)
 		{
 			nativeStartupState = NativeStartupState.Initializing;
 			nativeStartupState = NativeStartupState.Initialized;
@@ -105,31 +106,31 @@ internal partial class Module1
 		initialized = 1;
 	}
 
-	internal static void ak()
+	internal static void InitializeProcessExitList()
 	{
 		Module1.InitializeExitList();
 	}
 
 	[return:MarshalAs(UnmanagedType.U1)]
-	internal static bool ao()
+	internal static bool IsDefaultAppDomain()
 	{
 		return AppDomain.CurrentDomain.IsDefaultAppDomain();
 	}
 
 	[return:MarshalAs(UnmanagedType.U1)]
-	internal static bool an()
+	internal static bool IsNativeStartupAllowed()
 	{
 		return Module1.IsSafeForManagedCode();
 	}
 
-	internal static void a(EventHandler handler)
+	internal static void RegisterUnloadHandler(EventHandler handler)
 	{
 		AppDomain.CurrentDomain.DomainUnload += handler;
 		AppDomain.CurrentDomain.ProcessExit += handler;
 		uninitializerRegistered = true;
 	}
 
-	internal static unsafe void l()
+	internal static unsafe void RunAppDomainExitList()
 	{
 		if (Module1.RunExitList(ref appDomainExitListStart, ref appDomainExitListEnd))
 		{
@@ -139,7 +140,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void o()
+	internal static unsafe void RunProcessExitList()
 	{
 		if (Module1.RunExitList(ref exitListStart, ref exitListEnd))
 		{
@@ -156,8 +157,8 @@ internal partial class Module1
 		{
 			return false;
 		}
-		void** table = (void**)Module1.f(first);
-		for (void** entry = (void**)Module1.f(last); entry > table;)
+		void** table = (void**)Module1.XorWithExitListKey(first);
+		for (void** entry = (void**)Module1.XorWithExitListKey(last); entry > table;)
 		{
 			((delegate*<void>)(*--entry))();
 		}
@@ -167,28 +168,28 @@ internal partial class Module1
 		return true;
 	}
 
-	internal static void g()
+	internal static void ResetNativeStartup()
 	{
 		Module1.ResetNativeFlag();
 		Module1.ResetNativeState();
 	}
 
-	internal static unsafe void ab()
+	internal static unsafe void UninitializeProcess()
 	{
 		Module1.UninitializeDefaultDomain(null);
 	}
 
-	internal static unsafe void* f(void* pointer)
+	internal static unsafe void* XorWithExitListKey(void* pointer)
 	{
 		return (void*)((ulong)pointer ^ exitListKey);
 	}
 
-	internal static void a(string message, Exception innerException)
+	internal static void ThrowLoadException(string message, Exception innerException)
 	{
 		throw new InvalidOperationException(message, innerException);
 	}
 
-	internal static void a(Exception innerException, Exception cleanupException)
+	internal static void ThrowLoadAndCleanupException(Exception innerException, Exception cleanupException)
 	{
 		string message = "The C++ module failed to load and then failed to clean up.\n";
 		if (cleanupException != null)
@@ -198,45 +199,45 @@ internal partial class Module1
 		throw new InvalidOperationException(message, innerException);
 	}
 
-	internal static void a(object lockObject)
+	internal static void AllocateLockHandle(object lockObject)
 	{
 		lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(lockObject)).ToInt64();
 	}
 
-	internal static object z()
+	internal static object GetLockObject()
 	{
 		return lockHandle == 0 ? null : GCHandle.FromIntPtr(new IntPtr(lockHandle)).Target;
 	}
 
-	internal static void y()
+	internal static void FreeLockHandle()
 	{
 		GCHandle.FromIntPtr(new IntPtr(lockHandle)).Free();
 		lockHandle = 0L;
 	}
 
-	internal static unsafe void a(NativePicker* bridge, Exception exception)
+	internal static unsafe void SetErrorMessage(NativePicker* bridge, Exception exception)
 	{
 		Module1.Assign((GcrootString*)bridge, exception.Message);
 	}
 
-	internal static unsafe int a(NativeCallbackStructure* callback)
+	internal static unsafe int IsCallbackSet(NativeCallbackStructure* callback)
 	{
 		return *(long*)callback != 0 ? 1 : 0;
 	}
 
-	internal static unsafe void a(string creatorId, string authId, string nickName, ICloudEntry entry, [MarshalAs(UnmanagedType.U1)] bool flag, NativeBlock31* nativeBlock)
+	internal static unsafe void WritePickerEntry(string creatorId, string authId, string nickName, ICloudEntry entry, [MarshalAs(UnmanagedType.U1)] bool flag, NativeBlock31* nativeBlock)
 	{
 		PickerEntryRecord* record = (PickerEntryRecord*)nativeBlock;
-		Module1.a(record->CreatorId, creatorId);
-		Module1.a(record->AuthId, authId);
-		Module1.a(record->NickName, nickName);
-		Module1.a(record->EntryId, entry.Id);
-		Module1.a(record->EntryName, entry.Name);
+		Module1.WriteField(record->CreatorId, creatorId);
+		Module1.WriteField(record->AuthId, authId);
+		Module1.WriteField(record->NickName, nickName);
+		Module1.WriteField(record->EntryId, entry.Id);
+		Module1.WriteField(record->EntryName, entry.Name);
 		record->Flag = (byte)(flag ? 1 : 0);
 	}
 
 	// Writes value NUL-terminated into a field of the record, cut to fit; null is empty.
-	private static unsafe void a(char* field, string value)
+	private static unsafe void WriteField(char* field, string value)
 	{
 		int length = Math.Min(value?.Length ?? 0, PickerEntryRecord.FieldLength - 1);
 		for (int i = 0; i < length; i++)
@@ -250,7 +251,7 @@ internal partial class Module1
 internal partial class CallbackHolder
 {
 	// Readies the holder for a new handle: the flags go back to the constructor's values.
-	private unsafe void a(NativeCallbackStructure* handle)
+	private unsafe void ResetFlags(NativeCallbackStructure* handle)
 	{
 		firstFlag = false;
 		secondFlag = false;

@@ -50,7 +50,7 @@ internal partial class Module1
 	[return:MarshalAs(UnmanagedType.U1)]
 	internal static bool NeedsInitialization()
 	{
-		return (ao() && !defaultDomainInitialized) || (an() && !nativeInitialized && nativeStartupState == NativeStartupState.Uninitialized);
+		return (IsDefaultAppDomain() && !defaultDomainInitialized) || (IsNativeStartupAllowed() && !nativeInitialized && nativeStartupState == NativeStartupState.Uninitialized);
 	}
 
 	[return:MarshalAs(UnmanagedType.U1)]
@@ -97,28 +97,28 @@ internal partial class Module1
 	internal static unsafe void InitializeDefaultAppDomain(LanguageSupport* languageSupport)
 	{
 		Module1.Assign((GcrootString*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		Module1.ak();
+		Module1.InitializeProcessExitList();
 	}
 
 	[DebuggerStepThrough]
 	internal static unsafe void InitializeUninitializer(LanguageSupport* languageSupport)
 	{
 		Module1.Assign((GcrootString*)languageSupport, "The C++ module failed to load during registration for the unload events.\n");
-		Module1.a(new EventHandler(DomainUnload));
+		Module1.RegisterUnloadHandler(new EventHandler(DomainUnload));
 	}
 
 	internal static void UninitializeAppDomain()
 	{
-		Module1.l();
+		Module1.RunAppDomainExitList();
 	}
 
 	internal static unsafe int UninitializeDefaultDomain(void* cookie)
 	{
-		Module1.o();
+		Module1.RunProcessExitList();
 		defaultDomainInitialized = false;
 		if (nativeStartedHere)
 		{
-			Module1.g();
+			Module1.ResetNativeStartup();
 			nativeStartupState = NativeStartupState.Uninitialized;
 			nativeStartedHere = false;
 		}
@@ -133,10 +133,10 @@ internal partial class Module1
 		if (initialized != 0 && Interlocked.Exchange(ref unloaded, 1) == 0)
 		{
 			bool flag = Interlocked.Decrement(ref appDomainCount) == 0;
-			Module1.l();
+			Module1.RunAppDomainExitList();
 			if (flag)
 			{
-				Module1.ab();
+				Module1.UninitializeProcess();
 			}
 		}
 	}
@@ -151,16 +151,16 @@ internal partial class Module1
 			Module1.UninitializeAppDomain();
 			if (flag)
 			{
-				Module1.ab();
+				Module1.UninitializeProcess();
 			}
 		}
 		catch (Exception ex)
 		{
-			Module1.a(innerException, ex);
+			Module1.ThrowLoadAndCleanupException(innerException, ex);
 		}
 		catch
 		{
-			Module1.a(innerException, (Exception)null);
+			Module1.ThrowLoadAndCleanupException(innerException, (Exception)null);
 		}
 	}
 
@@ -182,7 +182,7 @@ internal partial class Module1
 				Interlocked.Increment(ref appDomainCount);
 				flag = true;
 			}
-			Module1.d(languageSupport);
+			Module1.InitializeModule(languageSupport);
 		}
 		catch (Exception ex)
 		{
@@ -190,7 +190,7 @@ internal partial class Module1
 			{
 				Module1.Cleanup(languageSupport, ex);
 			}
-			Module1.a(Module1.GetTarget((GcrootString*)languageSupport), ex);
+			Module1.ThrowLoadException(Module1.GetTarget((GcrootString*)languageSupport), ex);
 		}
 		catch
 		{
@@ -198,7 +198,7 @@ internal partial class Module1
 			{
 				Module1.Cleanup(languageSupport, (Exception)null);
 			}
-			Module1.a(Module1.GetTarget((GcrootString*)languageSupport), (Exception)null);
+			Module1.ThrowLoadException(Module1.GetTarget((GcrootString*)languageSupport), (Exception)null);
 		}
 	}
 
@@ -261,14 +261,14 @@ internal partial class Module1
 	internal static unsafe void ConstructLock(object lockObject)
 	{
 		lockHandle = 0L;
-		Module1.a(lockObject);
+		Module1.AllocateLockHandle(lockObject);
 	}
 
 	[DebuggerStepThrough]
 	[return:MarshalAs(UnmanagedType.U1)]
 	internal static bool IsLockInitialized()
 	{
-		return Module1.z() != null;
+		return Module1.GetLockObject() != null;
 	}
 
 	[DebuggerStepThrough]
@@ -278,7 +278,7 @@ internal partial class Module1
 		{
 			object lockObject = new object();
 			lockHandle = 0L;
-			Module1.a(lockObject);
+			Module1.AllocateLockHandle(lockObject);
 			lockRefCount = 0;
 		}
 		lockRefCount = lockRefCount + 1;
@@ -290,20 +290,20 @@ internal partial class Module1
 		lockRefCount = lockRefCount + -1;
 		if (lockRefCount == 0)
 		{
-			Module1.y();
+			Module1.FreeLockHandle();
 		}
 	}
 
 	[DebuggerStepThrough]
 	internal static void EnterLock()
 	{
-		Monitor.Enter(Module1.z());
+		Monitor.Enter(Module1.GetLockObject());
 	}
 
 	[DebuggerStepThrough]
 	internal static void ExitLock()
 	{
-		Monitor.Exit(Module1.z());
+		Monitor.Exit(Module1.GetLockObject());
 	}
 
 	[DebuggerStepThrough]
@@ -313,7 +313,7 @@ internal partial class Module1
 		bool result = false;
 		if (Module1.IsLockInitialized())
 		{
-			Monitor.Enter(Module1.z());
+			Monitor.Enter(Module1.GetLockObject());
 			result = true;
 		}
 		return result;
@@ -326,7 +326,7 @@ internal partial class Module1
 		bool result = false;
 		if (Module1.IsLockInitialized())
 		{
-			Monitor.Exit(Module1.z());
+			Monitor.Exit(Module1.GetLockObject());
 			result = true;
 		}
 		return result;
@@ -346,7 +346,7 @@ internal partial class Module1
 		lockRefCount = lockRefCount + -1;
 		if (lockRefCount == 0)
 		{
-			Module1.y();
+			Module1.FreeLockHandle();
 		}
 	}
 
@@ -358,7 +358,7 @@ internal partial class Module1
 		if (Module1.AllocateGlobalLock() == flag)
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(256);
-			exitListStart = (delegate*<void>*)Module1.f(intPtr.ToPointer());
+			exitListStart = (delegate*<void>*)Module1.XorWithExitListKey(intPtr.ToPointer());
 			exitListEnd = exitListStart;
 			exitListCapacity = 32uL;
 			result = 1;
@@ -373,7 +373,7 @@ internal partial class Module1
 		if (Module1.AllocateGlobalLock() == flag)
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(256);
-			appDomainExitListStart = (delegate*<void>*)Module1.f(intPtr.ToPointer());
+			appDomainExitListStart = (delegate*<void>*)Module1.XorWithExitListKey(intPtr.ToPointer());
 			appDomainExitListEnd = appDomainExitListStart;
 			appDomainExitListCapacity = 32uL;
 		}
@@ -451,7 +451,7 @@ internal partial class Module1
 
 	internal static unsafe IntPtr ToCallbackHandle(NativePicker* bridge, NativeCallbackStructure* callback)
 	{
-		if (callback != null && Module1.a(callback) == 0)
+		if (callback != null && Module1.IsCallbackSet(callback) == 0)
 		{
 			return IntPtr.Zero;
 		}
@@ -585,7 +585,7 @@ internal partial class Module1
 		}
 		catch (Exception exception)
 		{
-			Module1.a(bridge, exception);
+			Module1.SetErrorMessage(bridge, exception);
 			return false;
 		}
 	}
@@ -600,7 +600,7 @@ internal partial class Module1
 		}
 		catch (Exception exception)
 		{
-			Module1.a(bridge, exception);
+			Module1.SetErrorMessage(bridge, exception);
 			return false;
 		}
 	}

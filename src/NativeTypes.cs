@@ -44,9 +44,9 @@ internal partial class CallbackHolder : IPickerCallback, IPickerRangeDownloadCal
 
     public unsafe void SetCallbackHandle(NativeCallbackStructure* f)
     {
-      // The pointer is stored before it is passed to a, so callback already holds f while a runs.
+      // The pointer is stored before it is passed to ResetFlags, so callback already holds f while ResetFlags runs.
       callback = f;
-      a(f);
+      ResetFlags(f);
     }
 
     /// <summary>

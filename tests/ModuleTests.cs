@@ -17,9 +17,9 @@ public unsafe class ModuleTests
 
     private static void AddExitEntry(ref void* end, delegate*<void> entry)
     {
-        void** slot = (void**)Module1.f(end);
+        void** slot = (void**)Module1.XorWithExitListKey(end);
         *slot = (void*)entry;
-        end = Module1.f(slot + 1);
+        end = Module1.XorWithExitListKey(slot + 1);
     }
 
     [Fact]
@@ -94,7 +94,7 @@ public unsafe class ModuleTests
     public void FailedStartAndFailedCleanupThrowWithTheirCauses()
     {
         var cause = new Exception("cause");
-        var failure = Assert.Throws<InvalidOperationException>(() => Module1.a("The C++ module failed to load.\n", cause));
+        var failure = Assert.Throws<InvalidOperationException>(() => Module1.ThrowLoadException("The C++ module failed to load.\n", cause));
         Assert.Equal("The C++ module failed to load.\n", failure.Message);
         Assert.Same(cause, failure.InnerException);
 
@@ -118,7 +118,7 @@ public unsafe class ModuleTests
         int references = Module1.lockRefCount;
         Assert.True(Module1.AllocateGlobalLock());
         Module1.EnterLock();
-        Assert.True(Monitor.IsEntered(Module1.z()));
+        Assert.True(Monitor.IsEntered(Module1.GetLockObject()));
         Module1.ExitLock();
         Module1.DeallocateGlobalLock();
         Assert.True(Module1.TryEnterGlobalLock());
@@ -140,8 +140,8 @@ public unsafe class ModuleTests
         Assert.Equal(32uL, Module1.exitListCapacity);
         Assert.Equal(32uL, Module1.appDomainExitListCapacity);
         Assert.True(Module1.appDomainExitListStart == Module1.appDomainExitListEnd);
-        Assert.True(Module1.f(Module1.appDomainExitListStart) != Module1.appDomainExitListStart);
-        Assert.True(Module1.f(Module1.f(Module1.appDomainExitListStart)) == Module1.appDomainExitListStart);
+        Assert.True(Module1.XorWithExitListKey(Module1.appDomainExitListStart) != Module1.appDomainExitListStart);
+        Assert.True(Module1.XorWithExitListKey(Module1.XorWithExitListKey(Module1.appDomainExitListStart)) == Module1.appDomainExitListStart);
     }
 
     [Fact]
