@@ -38,10 +38,10 @@ internal partial class Module1
     {
         // Cast the pointer to IntPtr and then to GCHandle
         IntPtr handlePtr = new IntPtr(*(void**)ppDownloadList);
-        GCHandle _ = (GCHandle)handlePtr;
+        GCHandle gcHandle = (GCHandle)handlePtr;
         // GCHandle is a struct, but setting Target on this local copy updates the handle entry
         // itself, so nothing needs to be written back to the slot.
-        _.Target = ppDownloadListManaged;
+        gcHandle.Target = ppDownloadListManaged;
         // Returns the same slot pointer it was given, unchanged.
         return ppDownloadList;
     }
@@ -54,8 +54,8 @@ internal partial class Module1
     {
         // Cast the pointer to IntPtr and then to GCHandle
         IntPtr handlePtr = new IntPtr(*(void**)ppDownloadList);
-        GCHandle pGUM = (GCHandle)handlePtr;
-        return (DownloadList)pGUM.Target;
+        GCHandle gcHandle = (GCHandle)handlePtr;
+        return (DownloadList)gcHandle.Target;
     }
     /// <summary>
     /// Gives the same result as ReadDownloadList in one expression; neither method frees or changes
@@ -97,8 +97,8 @@ internal partial class Module1
     {
         // Cast the pointer to IntPtr and then to GCHandle
         IntPtr handlePtr = new IntPtr(*(void**)ppUploadList);
-        GCHandle pGUM = (GCHandle)handlePtr;
-        return (UploadList)pGUM.Target;
+        GCHandle gcHandle = (GCHandle)handlePtr;
+        return (UploadList)gcHandle.Target;
     }
     internal static unsafe UploadList PeekUploadList(UploadListHandle* ppUploadList)
     {
@@ -136,8 +136,8 @@ internal partial class Module1
     {
         // Cast the pointer to IntPtr and then to GCHandle
         IntPtr handlePtr = new IntPtr(*(void**)ppSharedList);
-        GCHandle _ = (GCHandle)handlePtr;
-        _.Target = ppSharedListManaged;
+        GCHandle gcHandle = (GCHandle)handlePtr;
+        gcHandle.Target = ppSharedListManaged;
         return ppSharedList;
     }
 
@@ -145,8 +145,8 @@ internal partial class Module1
     {
         // Cast the pointer to IntPtr and then to GCHandle
         IntPtr handlePtr = new IntPtr(*(void**)ppSharedList);
-        GCHandle pGUM = (GCHandle)handlePtr;
-        return (SharedList)pGUM.Target;
+        GCHandle gcHandle = (GCHandle)handlePtr;
+        return (SharedList)gcHandle.Target;
     }
     internal static unsafe SharedList PeekSharedList(SharedListHandle* ppSharedList)
     {
@@ -157,22 +157,22 @@ internal partial class Module1
     /// Stores a new Normal handle to the RenameList in the slot, overwriting whatever value the
     /// slot held before.
     /// </summary>
-    internal static unsafe RenameListHandle* AllocateRenameListHandle(RenameListHandle* ppUploadList, RenameList ppUploadListManaged)
+    internal static unsafe RenameListHandle* AllocateRenameListHandle(RenameListHandle* ppRenameList, RenameList ppRenameListManaged)
     {
-        *(void**)ppUploadList = ((IntPtr)GCHandle.Alloc(ppUploadListManaged)).ToPointer();
-        return ppUploadList;
+        *(void**)ppRenameList = ((IntPtr)GCHandle.Alloc(ppRenameListManaged)).ToPointer();
+        return ppRenameList;
     }
 
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe void ReleaseRenameListHandle(RenameListHandle* ppUploadList)
+    internal static unsafe void ReleaseRenameListHandle(RenameListHandle* ppRenameList)
     {
         // Cast the pointer to IntPtr and then to GCHandle
-        IntPtr handlePtr = new IntPtr(*(void**)ppUploadList);
+        IntPtr handlePtr = new IntPtr(*(void**)ppRenameList);
         GCHandle gcHandle = (GCHandle)handlePtr;
         // Free and release the GCHandle (handle to the managed object)
         gcHandle.Free();
         // Zero the handle to the object, so that it cannot be freed again
-        *(void**)ppUploadList = (void*)IntPtr.Zero;
+        *(void**)ppRenameList = (void*)IntPtr.Zero;
     }
 
     /// <summary>
@@ -180,59 +180,59 @@ internal partial class Module1
     /// and has not yet been released.
     /// </summary>
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe RenameListHandle* AssignRenameList(RenameListHandle* ppUploadList, RenameList ppUploadListManaged)
+    internal static unsafe RenameListHandle* AssignRenameList(RenameListHandle* ppRenameList, RenameList ppRenameListManaged)
     {
         // Cast the pointer to IntPtr and then to GCHandle
-        IntPtr handlePtr = new IntPtr(*(void**)ppUploadList);
-        GCHandle _ = (GCHandle)handlePtr;
-        _.Target = ppUploadListManaged;
-        return ppUploadList;
+        IntPtr handlePtr = new IntPtr(*(void**)ppRenameList);
+        GCHandle gcHandle = (GCHandle)handlePtr;
+        gcHandle.Target = ppRenameListManaged;
+        return ppRenameList;
     }
 
-    internal static unsafe RenameList ReadRenameList(RenameListHandle* ppUploadList)
+    internal static unsafe RenameList ReadRenameList(RenameListHandle* ppRenameList)
     {
         // Cast the pointer to IntPtr and then to GCHandle
-        IntPtr handlePtr = new IntPtr(*(void**)ppUploadList);
-        GCHandle pGUM = (GCHandle)handlePtr;
-        return (RenameList)pGUM.Target;
+        IntPtr handlePtr = new IntPtr(*(void**)ppRenameList);
+        GCHandle gcHandle = (GCHandle)handlePtr;
+        return (RenameList)gcHandle.Target;
     }
-    internal static unsafe RenameList PeekRenameList(RenameListHandle* ppUploadList)
+    internal static unsafe RenameList PeekRenameList(RenameListHandle* ppRenameList)
     {
-        return (RenameList)((GCHandle)(new IntPtr(*(void**)ppUploadList))).Target;
+        return (RenameList)((GCHandle)(new IntPtr(*(void**)ppRenameList))).Target;
     }
 
     /// <summary>
     /// Stores a new Normal handle to the MoveCopyList in the slot; ReleaseMoveCopyListHandle is the
     /// matching release.
     /// </summary>
-    internal static unsafe MoveCopyListHandle* AllocateMoveCopyListHandle(MoveCopyListHandle* ppUploadList, MoveCopyList ppUploadListManaged)
+    internal static unsafe MoveCopyListHandle* AllocateMoveCopyListHandle(MoveCopyListHandle* ppMoveCopyList, MoveCopyList ppMoveCopyListManaged)
     {
-        *(void**)ppUploadList = ((IntPtr)GCHandle.Alloc(ppUploadListManaged)).ToPointer();
-        return ppUploadList;
+        *(void**)ppMoveCopyList = ((IntPtr)GCHandle.Alloc(ppMoveCopyListManaged)).ToPointer();
+        return ppMoveCopyList;
     }
 
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe void ReleaseMoveCopyListHandle(MoveCopyListHandle* ppUploadList)
+    internal static unsafe void ReleaseMoveCopyListHandle(MoveCopyListHandle* ppMoveCopyList)
     {
         // Cast the pointer to IntPtr and then to GCHandle
-        IntPtr handlePtr = new IntPtr(*(void**)ppUploadList);
+        IntPtr handlePtr = new IntPtr(*(void**)ppMoveCopyList);
         GCHandle gcHandle = (GCHandle)handlePtr;
         // Free and release the GCHandle (handle to the managed object)
         gcHandle.Free();
         // Zero the handle to the object, so that it cannot be freed again
-        *(void**)ppUploadList = (void*)IntPtr.Zero;
+        *(void**)ppMoveCopyList = (void*)IntPtr.Zero;
     }
 
-    internal static unsafe MoveCopyList ReadMoveCopyList(MoveCopyListHandle* ppUploadList)
+    internal static unsafe MoveCopyList ReadMoveCopyList(MoveCopyListHandle* ppMoveCopyList)
     {
         // Cast the pointer to IntPtr and then to GCHandle
-        IntPtr handlePtr = new IntPtr(*(void**)ppUploadList);
-        GCHandle pGUM = (GCHandle)handlePtr;
-        return (MoveCopyList)pGUM.Target;
+        IntPtr handlePtr = new IntPtr(*(void**)ppMoveCopyList);
+        GCHandle gcHandle = (GCHandle)handlePtr;
+        return (MoveCopyList)gcHandle.Target;
     }
-    internal static unsafe MoveCopyList PeekMoveCopyList(MoveCopyListHandle* ppUploadList)
+    internal static unsafe MoveCopyList PeekMoveCopyList(MoveCopyListHandle* ppMoveCopyList)
     {
-        return (MoveCopyList)((GCHandle)(new IntPtr(*(void**)ppUploadList))).Target;
+        return (MoveCopyList)((GCHandle)(new IntPtr(*(void**)ppMoveCopyList))).Target;
     }
 
     /// <summary>
