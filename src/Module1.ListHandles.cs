@@ -237,9 +237,9 @@ internal partial class Module1
 
     /// <summary>
     /// The flag is marshaled as a single byte (U1); nativeBlock points to a 10064-byte
-    /// NativeBlock31 that this method passes on without reading.
+    /// NativePickerEntry that this method passes on without reading.
     /// </summary>
-    internal static unsafe void ForwardPickerEntry(Picker picker, CloudStorageService.ICloudEntry entry, [MarshalAs(UnmanagedType.U1)] bool flag, NativeBlock31* nativeBlock)
+    internal static unsafe void ForwardPickerEntry(Picker picker, CloudStorageService.ICloudEntry entry, [MarshalAs(UnmanagedType.U1)] bool flag, NativePickerEntry* nativeBlock)
     {
         // Only the picker's creator id, auth id and auth nickname are read from picker, so the
         // picker object itself is not handed to WritePickerEntry.

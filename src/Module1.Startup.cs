@@ -21,7 +21,7 @@ internal enum LanguageSupportState
 }
 
 /// <summary>
-/// The layout of the 10064-byte native record (NativeBlock31) that ForwardPickerEntry fills: five
+/// The layout of the 10064-byte native record (NativePickerEntry) that ForwardPickerEntry fills: five
 /// NUL-terminated UTF-16 fields of FieldLength characters each, then the flag.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 10064)]
@@ -225,7 +225,7 @@ internal partial class Module1
 		return *(long*)callback != 0 ? 1 : 0;
 	}
 
-	internal static unsafe void WritePickerEntry(string creatorId, string authId, string nickName, ICloudEntry entry, [MarshalAs(UnmanagedType.U1)] bool flag, NativeBlock31* nativeBlock)
+	internal static unsafe void WritePickerEntry(string creatorId, string authId, string nickName, ICloudEntry entry, [MarshalAs(UnmanagedType.U1)] bool flag, NativePickerEntry* nativeBlock)
 	{
 		PickerEntryRecord* record = (PickerEntryRecord*)nativeBlock;
 		Module1.WriteField(record->CreatorId, creatorId);

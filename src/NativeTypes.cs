@@ -408,7 +408,7 @@ internal struct NativeBlock30
 [UnsafeValueType]
 [NativeCppClass]
 [DebugInfoInPDB]
-internal struct NativeBlock31
+internal struct NativePickerEntry
 {
     private long data;
 }

@@ -147,7 +147,7 @@ public unsafe class BridgeTests
         var picker = new V205.Picker { PickerCreatorId = "creator", PickerAuthId = null, AuthNickName = "Nick" };
         string longName = new string('n', PickerEntryRecord.FieldLength + 10);
         PickerEntryRecord record;
-        Module1.ForwardPickerEntry(picker, new WebDAVEntry("id-7", longName), true, (NativeBlock31*)&record);
+        Module1.ForwardPickerEntry(picker, new WebDAVEntry("id-7", longName), true, (NativePickerEntry*)&record);
         Assert.Equal("creator", new string(record.CreatorId));
         Assert.Equal("", new string(record.AuthId));
         Assert.Equal("Nick", new string(record.NickName));

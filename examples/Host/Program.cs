@@ -41,7 +41,7 @@ internal static unsafe class Host
 
         var picker = new CloudStoragePicker.V205.Picker { PickerCreatorId = "host", PickerAuthId = "auth-1", AuthNickName = "Host user" };
         PickerEntryRecord record;
-        Module1.ForwardPickerEntry(picker, new WebDAVEntry(args[5], args[6]), true, (NativeBlock31*)&record);
+        Module1.ForwardPickerEntry(picker, new WebDAVEntry(args[5], args[6]), true, (NativePickerEntry*)&record);
         Console.WriteLine($"Record: creator={new string(record.CreatorId)} auth={new string(record.AuthId)} nick={new string(record.NickName)} id={new string(record.EntryId)} name={new string(record.EntryName)} flag={record.Flag}");
 
         NativeCallbackStructure callback;
