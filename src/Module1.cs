@@ -249,7 +249,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static unsafe ValueType GetLockHandle()
 	{
-		if (lockHandle != null)
+		if (lockHandle != 0)
 		{
 			IntPtr intPtr = new IntPtr(lockHandle);
 			return GCHandle.FromIntPtr(intPtr);

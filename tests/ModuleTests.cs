@@ -127,6 +127,7 @@ public unsafe class ModuleTests
         for (int i = 0; i < references; i++)
             Module1.DeallocateGlobalLock();
         Assert.False(Module1.IsLockInitialized());
+        Assert.Null(Module1.GetLockHandle());
         Assert.False(Module1.TryEnterGlobalLock());
         Assert.False(Module1.TryExitGlobalLock());
 
