@@ -93,7 +93,6 @@ internal partial class Module1
 		perProcessState = LanguageSupportState.Initialized;
 		if (Module1.IsNativeStartupAllowed() && nativeStartupState == NativeStartupState.Uninitialized)
 		{
-			nativeStartupState = NativeStartupState.Initializing;
 			nativeStartupState = NativeStartupState.Initialized;
 			nativeReady = true;
 			nativeStartedHere = true;

@@ -160,7 +160,7 @@ internal partial class Module1
 		}
 		catch
 		{
-			Module1.ThrowLoadAndCleanupException(innerException, (Exception)null);
+			Module1.ThrowLoadAndCleanupException(innerException, null);
 		}
 	}
 
@@ -196,9 +196,9 @@ internal partial class Module1
 		{
 			if (flag)
 			{
-				Module1.Cleanup(languageSupport, (Exception)null);
+				Module1.Cleanup(languageSupport, null);
 			}
-			Module1.ThrowLoadException(Module1.GetTarget((GcrootString*)languageSupport), (Exception)null);
+			Module1.ThrowLoadException(Module1.GetTarget((GcrootString*)languageSupport), null);
 		}
 	}
 
@@ -281,13 +281,13 @@ internal partial class Module1
 			Module1.AllocateLockHandle(lockObject);
 			lockRefCount = 0;
 		}
-		lockRefCount = lockRefCount + 1;
+		lockRefCount++;
 	}
 
 	[DebuggerStepThrough]
 	internal static void RemoveLockRef()
 	{
-		lockRefCount = lockRefCount + -1;
+		lockRefCount--;
 		if (lockRefCount == 0)
 		{
 			Module1.FreeLockHandle();
@@ -343,7 +343,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static void DeallocateGlobalLock()
 	{
-		lockRefCount = lockRefCount + -1;
+		lockRefCount--;
 		if (lockRefCount == 0)
 		{
 			Module1.FreeLockHandle();
@@ -353,12 +353,11 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static unsafe int InitializeExitList()
 	{
-		bool flag = true;
 		int result = 0;
-		if (Module1.AllocateGlobalLock() == flag)
+		if (Module1.AllocateGlobalLock())
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(256);
-			exitListStart = (delegate*<void>*)Module1.XorWithExitListKey(intPtr.ToPointer());
+			exitListStart = Module1.XorWithExitListKey(intPtr.ToPointer());
 			exitListEnd = exitListStart;
 			exitListCapacity = 32uL;
 			result = 1;
@@ -369,11 +368,10 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static unsafe int InitializeAppDomainExitList()
 	{
-		bool flag = true;
-		if (Module1.AllocateGlobalLock() == flag)
+		if (Module1.AllocateGlobalLock())
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(256);
-			appDomainExitListStart = (delegate*<void>*)Module1.XorWithExitListKey(intPtr.ToPointer());
+			appDomainExitListStart = Module1.XorWithExitListKey(intPtr.ToPointer());
 			appDomainExitListEnd = appDomainExitListStart;
 			appDomainExitListCapacity = 32uL;
 		}
@@ -455,7 +453,7 @@ internal partial class Module1
 		{
 			return IntPtr.Zero;
 		}
-		return new IntPtr((void*)callback);
+		return new IntPtr(callback);
 	}
 
 	[DebuggerStepThrough]
