@@ -54,7 +54,7 @@ internal static unsafe class Host
         Console.WriteLine($"Callback handle: {(handle == new IntPtr(&callback) ? "the structure" : "none")}, suspended and restored");
 
         Module1.DomainUnload(null, EventArgs.Empty);
-        Console.WriteLine($"After DomainUnload, exit lists freed: {Module1.bh == null && Module1.bk == null}");
+        Console.WriteLine($"After DomainUnload, exit lists freed: {Module1.appDomainExitListStart == null && Module1.exitListStart == null}");
         return 0;
     }
 
