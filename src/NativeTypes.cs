@@ -1,7 +1,7 @@
 /*
  * Keeps a native callback pointer for the picker callback interfaces and declares the fixed-size
- * value types that carry native data by pointer. CallbackHolder holds the current NativeCallbackStructure
- * pointer plus one saved copy: ClearCallback followed by RestoreCallback suspends the callback and
+ * value types that carry native data by pointer. CallbackHolder holds the current
+ * NativeCallbackStructure pointer plus one saved copy: ClearCallback followed by RestoreCallback suspends the callback and
  * then puts it back, while SetCallbackHandle installs a pointer directly. GcHandleRef is an
  * eight-byte slot holding a GCHandle value. Its copy operation allocates a second handle to the
  * same object, and its release operation frees the handle and zeroes the slot. The NativeBlock
@@ -44,7 +44,8 @@ internal partial class CallbackHolder : IPickerCallback, IPickerRangeDownloadCal
 
     public unsafe void SetCallbackHandle(NativeCallbackStructure* f)
     {
-      // The pointer is stored before it is passed to ResetFlags, so callback already holds f while ResetFlags runs.
+      // The pointer is stored before it is passed to ResetFlags, so callback already holds f while
+      // ResetFlags runs.
       callback = f;
       ResetFlags(f);
     }
